@@ -18,7 +18,7 @@ using PWGSERVICE;
 using PWGTEMPLATE;
 using DALVINEX;
 using TRANSLATE;
-using ZCompression.Zip;
+using Ionic.Zip;
 
 namespace PWGGlobals {
     public class StaticGlobals {

@@ -9,8 +9,8 @@ using CRCCOMPUTE;
 using MD5COMPUTE;
 using CommonResources;
 
-using ZCompression.Crc;
-using ZCompression.Zlib;
+using Ionic.Crc;
+using Ionic.Zlib;
 
 using System.Linq;
 using System.Text;
@@ -226,6 +226,8 @@ namespace VELTETO
 							TotalElementsNumber = TotalElementsNumber + ( SingleElement.Diff5.BlockList.Count * 4 + 64 );
 							break;
 					}				
+					SingleElement.ElementSize = new byte[3];
+					ConvertFunction.WriteINT24 ( (uint) ( StoredElementsOffset + TotalElementsNumber ) - TotalOffset, SingleElement.ElementSize, 0 );
 				
 					// Copy element
 					DataPage[i].Elements[j] = SingleElement;
@@ -397,6 +399,8 @@ namespace VELTETO
 					
 					// Update total size
 					TotalElementsNumber = TotalElementsNumber + CurrentSize;
+					SingleElement.ElementSize = new byte[3];
+					ConvertFunction.WriteINT24 ( (uint) CurrentSize, SingleElement.ElementSize, 0 );
 				
 					// Copy element
 					DataPage[i].Elements[j] = SingleElement;
@@ -1146,7 +1150,7 @@ namespace VELTETO
 			HeaderBuffer[1] = (byte) ( TempMem.Length >> 8 );
 			HeaderBuffer[2] = (byte) ( TempMem.Length );
 			
-			Crc = (uint) new ZCompression.Crc.CRC32().GetCrc32 ( TempMem );
+			Crc = (uint) new Ionic.Crc.CRC32().GetCrc32 ( TempMem );
 			HeaderBuffer[3] = (byte) ( Crc >> 24 );
 			HeaderBuffer[4] = (byte) ( Crc >> 16 );
 			HeaderBuffer[5] = (byte) ( Crc >> 8 );
@@ -1185,7 +1189,7 @@ namespace VELTETO
 		{
 			int Return = 0;
 			ushort CrcResult;
-			ZCompression.Crc.CRC32 Crc = new ZCompression.Crc.CRC32 ();
+			Ionic.Crc.CRC32 Crc = new Ionic.Crc.CRC32 ();
 			byte[] HeaderBuffer = new byte[8];
 			byte[] InputBuffer = Input.ToArray ();
 			byte[] DecompressBuffer = new byte[InputBuffer.Length-HeaderBuffer.Length];

@@ -199,11 +199,11 @@ namespace MELLENO
                         Array.Copy(rItem.Data, Signal.StartPosition, Resultbytes, 0, Signal.Lenght);
                         if (Signal.ByteOrder != 0)
                         {
-                            value = (int)System.BitConverter.ToInt32(Resultbytes, 0);
+                            value = (int)System.BitConverter.ToInt32(Resultbytes.Concat(new byte[4]).ToArray(), 0);
                         }
                         else
                         {
-                            value = (int)System.BitConverter.ToInt32(Resultbytes.Reverse().ToArray(), 0);
+                            value = (int)System.BitConverter.ToInt32(Resultbytes.Reverse().Concat(new byte[4]).ToArray(), 0);
                         }
                     }
                     else

@@ -8,7 +8,7 @@ namespace WELLEMEX
     using CommonResources;
     using PWGBACKUPDEFS;
 
-    using ZCompression.Zlib;
+    using Ionic.Zlib;
 
     /// <summary>
     /// Contains the structures and methods for handling Public Log files

@@ -7,8 +7,8 @@ using System.Data;
 using System.Data.OleDb;
 using System.Runtime;
 using System.Xml.Serialization;
-using ZCompression.Crc;
-using ZCompression.Zlib;
+using Ionic.Crc;
+using Ionic.Zlib;
 using PWGBACKUPDEFS;
 using CRCCOMPUTE;
 using MD5COMPUTE;
@@ -355,7 +355,7 @@ namespace PWGBACKUPDEFS
 
             for (int i = 0; i < (int)DIFF.BlockList.Count; i++)
             {
-                s_DIFF_BLOCK Block = DIFF.BlockList[i];
+                s_DIFF_BLOCK Block = DIFF.BlockList.ElementAt(i);
                 oriData[Block.Address] = Block.Value;
             }
             
@@ -642,7 +642,7 @@ namespace PWGBACKUPDEFS
             DIFF.Data.CRC32Size = CNV.ReadINT24(SrcBuffer, Offset+3);
             DIFF.Data.CRC32Value = CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 6));
             BufferToDesc(SrcBuffer, Offset + 16, ref DIFF.Data.Desc);
-            DIFF.Data.NumberOfBlocks = CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, 48));
+            DIFF.Data.NumberOfBlocks = CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 48));
             DIFF.BlockList = new List<s_DIFF_BLOCK>();
             // Extract data blocks
             for (int i = 0; i < DIFF.Data.NumberOfBlocks; i++)
@@ -730,11 +730,11 @@ namespace PWGBACKUPDEFS
             UInt16 cks = 0xFFFF;
             // Check CKS
             ASSOCIATE.Cks=(CNV.ReverseUInt16(BitConverter.ToUInt16(SrcBuffer, (int)Offset + 14)));
-            Array.Copy(BitConverter.GetBytes(CNV.ReverseUInt16(cks)), 0, SrcBuffer, 14, 2);
+            Array.Copy(BitConverter.GetBytes(CNV.ReverseUInt16(cks)), 0, SrcBuffer, Offset + 14, 2);
             cks = 0;
             for (int i = 0; i < 1024; i++)
             {
-                cks += SrcBuffer[i];
+                cks += SrcBuffer[Offset + i];
             }
             cks = (UInt16)(23130 - cks);
             if (cks != ASSOCIATE.Cks)
@@ -757,10 +757,10 @@ namespace PWGBACKUPDEFS
                 Array.Copy(SrcBuffer, Offset + 80 + (i * 64), ASSOCIATE.EcmTcm[i].Md5_TCM, 0, 16);
             }
             
-            ASSOCIATE.ECmTcmLastWrite.SectionECM=SrcBuffer[352];
+            ASSOCIATE.ECmTcmLastWrite.SectionECM=SrcBuffer[Offset + 352];
             ASSOCIATE.ECmTcmLastWrite.Crc32_ECM=CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 353));
             Array.Copy(SrcBuffer,Offset+368,ASSOCIATE.ECmTcmLastWrite.Md5_ECM,0,16);
-            ASSOCIATE.ECmTcmLastWrite.SectionTCM=SrcBuffer[384];
+            ASSOCIATE.ECmTcmLastWrite.SectionTCM=SrcBuffer[Offset + 384];
             ASSOCIATE.ECmTcmLastWrite.Crc32_TCM=CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 385));
             Array.Copy(SrcBuffer,Offset+400,ASSOCIATE.ECmTcmLastWrite.Md5_TCM,0,16);
             ASSOCIATE.Present = true;
@@ -1169,7 +1169,7 @@ namespace PWGBACKUPDEFS
             header[0]=(byte)(srcStream.Length >> 16);
             header[1]=(byte)(srcStream.Length >> 8);
             header[2]=(byte)(srcStream.Length);
-            UInt32 crc=(UInt32)(new ZCompression.Crc.CRC32().GetCrc32(srcStream));
+            UInt32 crc=(UInt32)(new Ionic.Crc.CRC32().GetCrc32(srcStream));
             header[3]=(byte)(crc >> 24);
             header[4]=(byte)(crc >> 16);
             header[5]=(byte)(crc >> 8);
@@ -1177,7 +1177,7 @@ namespace PWGBACKUPDEFS
             header[7]=(byte)0x00;
             try
             {
-                Stream stream = new ZCompression.Zlib.ZlibStream(dstStream, ZCompression.Zlib.CompressionMode.Compress, ZCompression.Zlib.CompressionLevel.Default, true);
+                Stream stream = new Ionic.Zlib.ZlibStream(dstStream, Ionic.Zlib.CompressionMode.Compress, Ionic.Zlib.CompressionLevel.Default, true);
                 stream.Write(Data, 0, Data.Length);
                 stream.Close();
             }
@@ -1204,7 +1204,7 @@ namespace PWGBACKUPDEFS
         /// or another Unzip.UzpErrors error</returns>
         public int Decompress(byte[] Data, ref byte[] Decompressed)
         {
-            ZCompression.Crc.CRC32 dCRC32 = new ZCompression.Crc.CRC32();
+            Ionic.Crc.CRC32 dCRC32 = new Ionic.Crc.CRC32();
             UInt32 srcUInt32;
             byte[] dstByteArray = new byte[8];
             byte[] srcByteArray = new byte[Data.Length - dstByteArray.Length];
@@ -1223,8 +1223,8 @@ namespace PWGBACKUPDEFS
             try
             {
                 ZlibStream dstStream = new ZlibStream(dstMemoryStream,
-                                                ZCompression.Zlib.CompressionMode.Decompress,
-                                                ZCompression.Zlib.CompressionLevel.Default, true
+                                                Ionic.Zlib.CompressionMode.Decompress,
+                                                Ionic.Zlib.CompressionLevel.Default, true
                                                 );
                 dstStream.Write(srcByteArray, 0, srcByteArray.Length);
                 dCRC32.SlurpBlock(dstMemoryStream.ToArray(), 0, dstMemoryStream.ToArray().Length);

@@ -82,6 +82,17 @@ namespace Microsoft.Office.Interop.Excel
         [DispId(0x785), LCIDConversion(12), MethodImpl(MethodImplOptions.InternalCall)]
         void SaveAs([In, Optional, MarshalAs(UnmanagedType.Struct)] object Filename, [In, Optional, MarshalAs(UnmanagedType.Struct)] object FileFormat, [In, Optional, MarshalAs(UnmanagedType.Struct)] object Password, [In, Optional, MarshalAs(UnmanagedType.Struct)] object WriteResPassword, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ReadOnlyRecommended, [In, Optional, MarshalAs(UnmanagedType.Struct)] object CreateBackup, [Optional, In, DefaultParameterValue(XlSaveAsAccessMode.xlNoChange)] XlSaveAsAccessMode AccessMode, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ConflictResolution, [MarshalAs(UnmanagedType.Struct), Optional, In] object AddToMru, [MarshalAs(UnmanagedType.Struct), In, Optional] object TextCodepage, [MarshalAs(UnmanagedType.Struct), Optional, In] object TextVisualLayout, [Optional, MarshalAs(UnmanagedType.Struct), In] object Local);
     }
+    [Guid("00020819-0000-0000-C000-000000000046"), TypeIdentifier, ComImport, CompilerGenerated]
+    public interface Workbook : _Workbook
+    {
+    }
+    [TypeIdentifier("00020813-0000-0000-C000-000000000046", "Microsoft.Office.Interop.Excel.XlSaveAsAccessMode")]
+    public enum XlSaveAsAccessMode
+    {
+        xlNoChange = 1,
+        xlShared = 2,
+        xlExclusive = 3
+    }
     [Guid("000208D8-0000-0000-C000-000000000046"), ComImport, TypeIdentifier]
     public interface _Worksheet
     {
