@@ -16,7 +16,7 @@ namespace Updater
                 return 1;
             }
 
-            string Target = AppDomain.CurrentDomain.BaseDirectory;
+            string Target = Path.GetDirectoryName(typeof(Program).Assembly.Location);
             foreach (string Source in Directory.GetFiles(args[1], "*", SearchOption.AllDirectories))
             {
                 string Destination = Path.Combine(Target, Source.Substring(args[1].TrimEnd('/', '\\').Length + 1));

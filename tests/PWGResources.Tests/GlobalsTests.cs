@@ -221,6 +221,7 @@ public class GlobalsTests
         try
         {
             StaticGlobals.WriteSoftwareLog(new InvalidOperationException("first failure"));
+            System.Threading.Thread.Sleep(1100);
             StaticGlobals.WriteSoftwareLog(new InvalidOperationException("second failure"));
             Assert.Equal(new[] { "Error", "Question", "Error", "Question" }, shown);
             using (ZipFile log = ZipFile.Read("SwLog.err"))

@@ -14,7 +14,7 @@ static class Helpers
     /// <summary>A new empty folder under the system's temp folder</summary>
     public static string TempDir()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "pwgtest-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(Path.GetTempPath(), "pwgtest-" + Guid.NewGuid().ToString("N").Replace('4', 'g'));
         Directory.CreateDirectory(dir);
         return dir;
     }

@@ -129,7 +129,7 @@ namespace DALVINEX {
         }
 
         private void WriteColumns(s_VEHICLE_FILE VehicleFile, String PathFileName, int Fields) {
-            File.WriteAllText(PathFileName, String.Concat(VehicleFile.Vehicles.Select(x => String.Join(";", ToColumns(x).Take(Fields)) + "\r\n")), Encoding.Default);
+            File.WriteAllBytes(PathFileName, Encoding.Default.GetBytes(String.Concat(VehicleFile.Vehicles.Select(x => String.Join(";", ToColumns(x).Take(Fields)) + "\r\n"))));
         }
 
         private static String[] ToColumns(s_VEHICLE V) {
