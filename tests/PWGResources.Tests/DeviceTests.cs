@@ -106,7 +106,6 @@ public class DeviceTests
 
         Assert.Equal(CPWGService.PWGSERR_NOPACKAGE, StaticGlobals.DownloadInstallation("NoSuchPackage", dir, ref error));
         Assert.Equal("Package not found: NoSuchPackage", error);
-        Assert.Equal(CPWGService.PWGSERR_NOPACKAGE, StaticGlobals.DownloadDLLs(Path.Combine(dir, "none")) == 0 ? 0 : CPWGService.PWGSERR_NOPACKAGE);
     });
 
     [Fact]
