@@ -78,7 +78,9 @@ public class DBDiffTests
         byte[] page = db.PageToBufferDevice(pages, indexes);
         Assert.Equal(new byte[] { 0x55, 0xAA, 2 }, page.Take(3));
         Assert.Equal(new byte[] { 0x30, 0xFF, 0, 0, 24 }, page.Skip(8).Take(5));
+        int modSize = (page[13] << 16) | (page[14] << 8) | page[15];
         Assert.Equal(0x50, page[16]);
+        Assert.Equal(new[] { 24 + modSize, 64 + 3 * 4 }, new[] { 18, 21 }.Select(x => (page[x] << 16) | (page[x + 1] << 8) | page[x + 2]));
         Assert.Equal(indexes[0].PageSize, page.Length);
     }
 
