@@ -150,8 +150,12 @@ public class DeviceTests
         Assert.False(File.Exists(Path.Combine(dir, "AUTO_C.lst")));
     });
 
-    static s_TEMPLATE Template(string dir, string version)
+    /// <summary>A template folder of the given version, with a new device and the car group to write it to</summary>
+    static s_TEMPLATE Template(string version, out string dir)
     {
+        NewDevice();
+        UseGroup("CAR", TempDir());
+        dir = TempDir();
         Gph(dir, "Graphics");
         File.WriteAllText(Path.Combine(dir, "Custom_ITA.LNG"), "menu texts");
         File.WriteAllText(Path.Combine(dir, "Custom_ITA.DLG"), "datalog texts");
@@ -170,10 +174,8 @@ public class DeviceTests
     [Fact]
     public void WritesATemplateToTheDevice() => OnGui(() =>
     {
-        NewDevice();
-        string dir = TempDir();
-        UseGroup("CAR", TempDir());
-        s_TEMPLATE t = Template(dir, "1.50");
+        string dir;
+        s_TEMPLATE t = Template("1.50", out dir);
         Assert.Equal(0, StaticGlobals.UpgradeTemplateGraphics(dir, t, 0));
         Assert.Equal(0, StaticGlobals.UpgradeTemplateLanguageIndex(t, 0));
         Assert.Equal(0, StaticGlobals.UpgradeTemplateCustomLanguages(dir, t, 0));
@@ -205,10 +207,8 @@ public class DeviceTests
     [Fact]
     public void AVersion100TemplateKeepsBrandsAndSkipsEcuManagement() => OnGui(() =>
     {
-        NewDevice();
-        string dir = TempDir();
-        UseGroup("CAR", TempDir());
-        s_TEMPLATE t = Template(dir, "1.00");
+        string dir;
+        s_TEMPLATE t = Template("1.00", out dir);
         t.Brightness = "";
         PutOnDevice("USER/AUTO_C.dat", "V1");
         Assert.Equal(0, StaticGlobals.UpgradeTemplateBrightness(t, 0));
