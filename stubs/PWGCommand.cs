@@ -4,10 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using CommonResources;
 using CRCCOMPUTE;
+using MD5COMPUTE;
 
 namespace PWGCOMMAND
 {
@@ -68,8 +68,9 @@ namespace PWGCOMMAND
         /// </summary>
         internal static byte[] SignatureFor(long Seed)
         {
-            using (HashAlgorithm Hash = MD5.Create())
-                return Hash.ComputeHash(Encoding.ASCII.GetBytes("PWG3 signature " + Seed));
+            byte[] Signature = null;
+            new MD5Comp().Calculate(Encoding.ASCII.GetBytes("PWG3 signature " + Seed), ref Signature);
+            return Signature;
         }
 
         /// <summary>
