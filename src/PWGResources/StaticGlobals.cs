@@ -989,7 +989,7 @@ namespace PWGGlobals {
             MemoryStream IndexFile = new MemoryStream();
             foreach(s_TEMPLATE_LANGUAGE LNG in TEMPLATE.LanguageList) {
                 String MyLang = "M" + idx.ToString("D4") + ";" + PWGTemplate.GetDefaultExtension(LNG.ID) + "1;" + PWGTemplate.GetDeviceDesc(LNG.ID) + Environment.NewLine;
-                IndexFile.Write(Encoding.Default.GetBytes(MyLang), 0, MyLang.Length);
+                IndexFile.Write(Encoding.Default.GetBytes(MyLang), 0, Encoding.Default.GetByteCount(MyLang));
                 idx++;
             }
 
@@ -1144,7 +1144,7 @@ namespace PWGGlobals {
                     MemoryStream fileContent = new MemoryStream();
                     foreach(s_TEMPLATE_VEHICLE myVehicle in TEMPLATE.VehicleList) {
                         string Row = myVehicle.Brand + Environment.NewLine;
-                        fileContent.Write(Encoding.Default.GetBytes(Row), 0, Row.Length);
+                        fileContent.Write(Encoding.Default.GetBytes(Row), 0, Encoding.Default.GetByteCount(Row));
                     }
 
                     progressForm.SetMessage(ConfigFileName);

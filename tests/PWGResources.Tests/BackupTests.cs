@@ -31,7 +31,7 @@ public class BackupTests
         new byte[] { 0, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77 }.CopyTo(d, 0);
         Encoding.ASCII.GetBytes("CUST1").CopyTo(d, 16);
         PutBE(d, 10, 7, 2); PutBE(d, 32, 0x0300, 2); PutBE(d, 34, 0x0215, 2); PutBE(d, 48, 87, 2);
-        d[50] = 0x1A; d[51] = 0x03; PutBE(d, 64, 0x200000, 4);
+        d[50] = 0x1A; d[51] = 0x03; PutBE(d, 64, 0x200000, 4); PutBE(d, 72, 0x08001001, 4);
         new byte[] { 0, 4, (byte)'M', (byte)'E', (byte)'D', (byte)'9' }.CopyTo(d, 96);
         d[320] = 1; d[321] = 0; PutBE(d, 324, 0x10, 3); d[327] = 4;          // FILEID: one area
         d[385] = 1; PutBE(d, 392, 0, 3); PutBE(d, 395, 0x100, 3);          // DBDIFFID: one MD5 area
@@ -71,14 +71,16 @@ public class BackupTests
         mod[32] = 0x42;
         byte[] buf = Backup(Tuple.Create(SECTION_ID.DATA, DataSection()), Tuple.Create(SECTION_ID.ORI, new byte[] { 1, 2, 3 }),
             Tuple.Create(SECTION_ID.MOD1, mod), Tuple.Create(SECTION_ID.DIFF1, DiffSection()), Tuple.Create(SECTION_ID.PRT, new byte[] { 4 }),
-            Tuple.Create(SECTION_ID.CFG, new byte[] { 5, 6 }), Tuple.Create(SECTION_ID.SWPC, swpc),
+            Tuple.Create(SECTION_ID.CFG, new byte[] { 5, 6 }), Tuple.Create(SECTION_ID.SWPC, swpc), Tuple.Create(SECTION_ID.SWPC_TCM, swpc),
             Tuple.Create(SECTION_ID.ASSOCIATE, AssociateSection()), Tuple.Create(SECTION_ID.OTHER, new byte[] { 7 }));
+        byte[] saved = (byte[])buf.Clone();
 
         PWGSTRUCTURE p = new PWGSTRUCTURE();
         p.BufferToINDEX(buf, 0, ref p.INDEX);
-        Assert.Equal(9, p.INDEX.Header.NumSections);
+        Assert.Equal(10, p.INDEX.Header.NumSections);
         Assert.Equal(1024, p.SectionSize(SECTION_ID.DATA));
         Assert.Equal(0, p.SectionSize(SECTION_ID.MOD2));
+        for (int read = 0; read < 2; read++)       // the same buffer twice: reading leaves it as it was
         foreach (s_INDEX_ENTRY e in p.INDEX.SectionList)
         {
             switch ((SECTION_ID)e.Type)
@@ -90,11 +92,14 @@ public class BackupTests
                 case SECTION_ID.PRT: p.BufferToPRT(buf, e.Start, e.Length, ref p.PRT); break;
                 case SECTION_ID.CFG: p.BufferToCFG(buf, e.Start, e.Length, ref p.CFG); break;
                 case SECTION_ID.SWPC: p.BufferToSWPC(buf, e.Start, e.Length, ref p.SWPC); break;
+                case SECTION_ID.SWPC_TCM: p.BufferToSWPC(buf, e.Start, e.Length, ref p.SWPC_TCM); break;
                 case SECTION_ID.ASSOCIATE: p.BufferToAssociate(buf, e.Start, e.Length, ref p.ASSOCIATE); break;
                 case SECTION_ID.OTHER: p.BufferToOTHER(buf, e.Start, e.Length, ref p.OTHER); break;
             }
         }
 
+        Assert.Equal(saved, buf);
+        Assert.Equal(new byte[] { 8, 0, 0x10, 1 }, p.DATA.CarData.PrtFlags);
         Assert.Equal("CUST1", p.DATA.CarData.CustomCode);
         Assert.Equal(87, p.DATA.CarData.PWG_Protocol);
         Assert.Equal(0x200000u, p.DATA.CarData.OriSize);
@@ -114,6 +119,7 @@ public class BackupTests
         Assert.Equal(new byte[] { 7 }, p.OTHER.M.ToArray());
         Assert.Equal("ZFA31200000123456", p.SWPC.Data.Vin);
         Assert.Equal(87, p.SWPC.Data.Protocol);
+        Assert.Equal("ZFA31200000123456", p.SWPC_TCM.Data.Vin);
         Assert.True(p.ASSOCIATE.Present);
         Assert.Equal(0xCAFEBABEu, p.ASSOCIATE.EcmTcm[0].Crc32_ECM);
         Assert.Equal(7, p.ASSOCIATE.ECmTcmLastWrite.SectionECM);

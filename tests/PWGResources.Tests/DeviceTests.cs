@@ -163,9 +163,10 @@ public class DeviceTests
         return new s_TEMPLATE
         {
             Version = version, VehicleGroup = "CAR", VehiclesFileName = version == "1.00" ? "" : "MyCars", GraphicsFileName = "Graphics",
-            VehicleList = new List<s_TEMPLATE_VEHICLE> { new s_TEMPLATE_VEHICLE { Brand = "Fiat" }, new s_TEMPLATE_VEHICLE { Brand = "Alfa" } },
+            VehicleList = new List<s_TEMPLATE_VEHICLE> { new s_TEMPLATE_VEHICLE { Brand = "Citro\u00ebn" }, new s_TEMPLATE_VEHICLE { Brand = "Alfa" } },
             LanguageList = new List<s_TEMPLATE_LANGUAGE> {
                 new s_TEMPLATE_LANGUAGE { ID = "it-IT", FileName = "Custom_ITA", DlfileName = "Custom_ITA" },
+                new s_TEMPLATE_LANGUAGE { ID = "fr-FR" },
                 new s_TEMPLATE_LANGUAGE { ID = "de-DE", Startup = true } },
             Brightness = "7", ManageEcu = 1, ManageType = 2, DeviceName = "Garage Rossi"
         };
@@ -191,7 +192,8 @@ public class DeviceTests
         Assert.Null(DeviceFile("IMAGES/notes.txt"));
         string[] index = DeviceFile("LANGUAGE/Language.IDX").Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         Assert.StartsWith("M8000;ITA1;", index[0]);
-        Assert.StartsWith("M8001;DEU1;", index[1]);
+        Assert.Equal("M8001;FRA1;fran\u00e7ais (France)", index[1]);
+        Assert.StartsWith("M8002;DEU1;", index[2]);
         Assert.Equal("menu texts", DeviceFile("LANGUAGE/ITA2"));
         Assert.Equal("datalog texts", DeviceFile("DATALOG/ITA2"));
         Assert.Null(DeviceFile("LANGUAGE/DEU2"));
@@ -217,7 +219,7 @@ public class DeviceTests
         Assert.Null(DeviceFile("SETTINGS/BRIGHTNESS"));
         Assert.Null(DeviceFile("SETTINGS/ECUMANAGEMENT"));
         Assert.Null(DeviceFile("USER/AUTO_C.dat"));
-        Assert.Equal("Fiat" + Environment.NewLine + "Alfa" + Environment.NewLine, DeviceFile("USER/Automfg.dat"));
+        Assert.Equal("Citro\u00ebn" + Environment.NewLine + "Alfa" + Environment.NewLine, DeviceFile("USER/Automfg.dat"));
 
         t.VehicleList.Clear();
         Assert.Equal(0, StaticGlobals.UpgradeTemplateVehicleList(dir, t, 0, true));

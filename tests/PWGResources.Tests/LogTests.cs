@@ -66,6 +66,17 @@ public class LogTests
     public void DecodesAPublicLog()
     {
         SYRIMEXLog log = new SYRIMEXLog();
+        log.Decode(Log(2, EEprom(), EcuDesc("ME7").Take(224).Concat(EcuDesc("AL4").Take(224)).ToArray()), false);
+        Assert.Equal("AL4", log.GetECUDescInfoTcm().Type.Description);
+        log.Decode(new byte[] { 2 }.Concat(Filled(31, 0x3C)).ToArray(), false);     // a log with no sections keeps nothing of the last
+        List<List<s_EEPROM_LINE>> sessions = null;
+        log.DecodeSessions(ref sessions);
+        Assert.Empty(sessions.SelectMany(x => x));
+        Assert.Null(log.GetEEprom());
+        Assert.Null(log.GetECUDescData());
+        Assert.Null(log.GetECUDescInfoEcm().Type.Description);
+        Assert.Null(log.GetECUDescInfoTcm().Type.Description);
+
         log.Decode(Log(2, EEprom(), EcuDesc("ME7")), false);
         Assert.Equal(2, log.GetVersion());
         Assert.True(log.IsEEpromPresent() && log.IsEcuDescPresent());
@@ -101,9 +112,12 @@ public class LogTests
     {
         SYRIMEXLog log = new SYRIMEXLog();
         List<List<s_EEPROM_LINE>> sessions = null;
-        log.Decode(Log(2, EEprom(), EcuDesc("ME7")), true);
+        byte[] eeprom = EEprom(0x200000);                                   // the records lie after the log's wrap
+        eeprom[0x1062] = 0x55; eeprom[0x1063] = 0xAA;                       // and a record with no end after them
+        log.Decode(Log(2, eeprom, EcuDesc("ME7")), true);
         log.DecodeSessions(ref sessions);
-        Assert.Contains(sessions[1], x => x.Text.StartsWith("**:**:**:*** Bad record at 0x"));
+        Assert.Contains(sessions[1], x => x.Text == "**:**:**:*** Bad record at 0x001053");
+        Assert.Contains(sessions[1], x => x.Text == "**:**:**:*** Bad record at 0x001062");
         log.Decode(Log(2, EEprom(), EcuDesc("ME7")), false);
         log.DecodeSessions(ref sessions);
         Assert.DoesNotContain(sessions[1], x => x.Text.Contains("Bad record"));
@@ -137,23 +151,28 @@ public class LogTests
         return r;
     }
 
-    static DataTable Datalog(params byte[][] rows)
+    /// <summary>A datalog of the given major version (1: version 1.0, its signals 3 bytes longer, their fields last)</summary>
+    static DataTable Datalog(MelleNo reader, byte version, params byte[][] rows)
     {
-        byte[] header = new byte[16];
-        header[0] = 2; header[2] = 3;
-        byte[] file = header.Concat(Signal(0, 2, (byte)BYTEORDER.HL, 1, 0, 0, 10000, "RPM"))
-            .Concat(Signal(2, 1, 0, 1, -40, -40, 200, "Temp"))
-            .Concat(Signal(3, 2, (byte)BYTEORDER.LH, 0.01f, 0, 0, 5, "Boost"))
+        byte[] header = new byte[16], pad = new byte[version == 1 ? 3 : 0];
+        header[0] = version; header[2] = 3;
+        byte[] file = header.Concat(pad).Concat(Signal(0, 2, (byte)BYTEORDER.HL, 1, 0, 0, 10000, "RPM"))
+            .Concat(pad).Concat(Signal(2, 1, 0, 1, -40, -40, 200, "Temp"))
+            .Concat(pad).Concat(Signal(3, 2, (byte)BYTEORDER.LH, 0.01f, 0, 0, 5, "Boost"))
             .Concat(rows.SelectMany(x => x)).ToArray();
         DataSet values = new DataSet();
-        new MelleNo().GetFileFromDevices(file, ref values);
+        reader.GetFileFromDevices(file, ref values);
         return values.Tables["Results"];
     }
 
     [Fact]
     public void TurnsADatalogIntoATable()
     {
-        DataTable t = Datalog(Row(1000, true, 0x0B, 0xB8, 90, 0x2C, 0x01), Row(1500, true, 0x2E, 0xE0, 30, 0xFF, 0xFF));
+        MelleNo reader = new MelleNo();
+        DataTable empty = Datalog(reader, 1);                               // a 1.0 file with no rows, then a 2.0 file
+        Assert.Equal(new[] { "Time[s]", "RPM", "Temp", "Boost" }, empty.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
+        Assert.Empty(empty.Rows);
+        DataTable t = Datalog(reader, 2, Row(1000, true, 0x0B, 0xB8, 90, 0x2C, 0x01), Row(1500, true, 0x2E, 0xE0, 30, 0xFF, 0xFF));
         Assert.Equal(new[] { "Time[s]", "RPM", "Temp", "Boost" }, t.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
         Assert.Equal(new object[] { 0m, 3000f, 50f, 3f }, t.Rows[0].ItemArray);
         Assert.Equal(new object[] { 0.5m, 10000f, -10f, 5f }, t.Rows[1].ItemArray);
@@ -162,7 +181,7 @@ public class LogTests
     [Fact]
     public void ADatalogRowWithAWrongChecksumIsLeftOut()
     {
-        DataTable t = Datalog(Row(1000, true, 0, 1, 40, 0, 0), Row(1200, false, 0, 2, 40, 0, 0), Row(1400, true, 0, 3, 40, 0, 0));
+        DataTable t = Datalog(new MelleNo(), 2, Row(1000, true, 0, 1, 40, 0, 0), Row(1200, false, 0, 2, 40, 0, 0), Row(1400, true, 0, 3, 40, 0, 0));
         Assert.Equal(new[] { 1f, 3f }, t.Rows.Cast<DataRow>().Select(x => (float)x["RPM"]));
     }
 }

@@ -44,6 +44,7 @@ namespace MELLENO
             Array.Copy(Src, 0, Header.Version, 0, 2);
 
             Version Ver = new Version(Header.Version[0], Header.Version[1]);
+            Shift = 0;
             if (Ver.Equals(new Version(1, 0)))
             {
                 Shift = 3;
@@ -95,7 +96,7 @@ namespace MELLENO
 
             int index = 0;
 
-            do
+            while (index < Buffer.Length)
             {
                 s_RESULT Result = new s_RESULT();
 
@@ -117,7 +118,7 @@ namespace MELLENO
                 }
                 index += (int)r_Index.SIZE;
 
-            } while (index < Buffer.Length);
+            }
         }
 
         private bool ChecksumCorrect(byte[] Input, byte[] Comparer)

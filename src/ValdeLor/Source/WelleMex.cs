@@ -188,6 +188,10 @@ namespace WELLEMEX
         /// <param name="addBadRecords">if set to <c>true</c> [add bad records].</param>
         public virtual void Decode(byte[] Data, bool addBadRecords)
         {
+            this.RecordList.Clear();
+            this.LogData = default(s_LOG);
+            this.ECUDescInfoEcm = default(s_ECU_DESC);
+            this.ECUDescInfoTcm = default(s_ECU_DESC);
             this.DecodeHeader(Data);
 
             if (this.Header.EEprom.Present)
@@ -313,7 +317,7 @@ namespace WELLEMEX
                         }
                         else if (addBadRecords)
                         {
-                            AddBadRecord((int)LogStart + SeqStart);
+                            AddBadRecord((int)LogStart + SeqStart - (SeqStart < LogSize - LogStart ? 0 : LogSize - 4096));
                         }
 
                         j = SeqStart + BlockLength + 5;
@@ -322,7 +326,7 @@ namespace WELLEMEX
                     {
                         if (addBadRecords)
                         {
-                            AddBadRecord((int)LogStart + SeqStart);
+                            AddBadRecord((int)LogStart + SeqStart - (SeqStart < LogSize - LogStart ? 0 : LogSize - 4096));
                         }
 
                         j = SeqStart + 2;

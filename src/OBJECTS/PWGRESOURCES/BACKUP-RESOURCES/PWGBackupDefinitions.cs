@@ -113,6 +113,8 @@ namespace PWGBACKUPDEFS
 
             SWPC.Data.SerialNumber =new byte[8];
             SWPC.Data.PinCode = new byte[5];
+            SWPC_TCM.Data.SerialNumber = new byte[8];
+            SWPC_TCM.Data.PinCode = new byte[5];
             
             OTHER = new s_OTHER(); 
             OTHER_TCM = new s_OTHER();
@@ -483,7 +485,6 @@ namespace PWGBACKUPDEFS
             DATA.CarData.OriSize = CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 64));
             DATA.CarData.DatSize = CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 68));
             Array.Copy(SrcBuffer, Offset + 72, DATA.CarData.PrtFlags, 0, 4);
-            Array.Reverse(SrcBuffer, (int)Offset + 72, 4);
             DATA.CarData.CksCode = CNV.ReverseUInt32(BitConverter.ToUInt32(SrcBuffer, (int)Offset + 76));
             Array.Copy(SrcBuffer, Offset + 80, DATA.CarData.Random, 0, 2);
             Array.Copy(SrcBuffer, Offset + 88, DATA.CarData.DbDiff, 0, 6);
@@ -736,6 +737,7 @@ namespace PWGBACKUPDEFS
             {
                 cks += SrcBuffer[Offset + i];
             }
+            Array.Copy(BitConverter.GetBytes(CNV.ReverseUInt16(ASSOCIATE.Cks)), 0, SrcBuffer, Offset + 14, 2);
             cks = (UInt16)(23130 - cks);
             if (cks != ASSOCIATE.Cks)
             {
