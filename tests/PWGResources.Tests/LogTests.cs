@@ -151,7 +151,7 @@ public class LogTests
         return r;
     }
 
-    /// <summary>A datalog of the given major version (1: version 1.0, its signals 3 bytes longer, their fields last)</summary>
+    /// <summary>A datalog of the given major version (1: version 1.0, with 3 more bytes before each signal's fields)</summary>
     static DataTable Datalog(MelleNo reader, byte version, params byte[][] rows)
     {
         byte[] header = new byte[16], pad = new byte[version == 1 ? 3 : 0];
@@ -168,12 +168,13 @@ public class LogTests
     [Fact]
     public void TurnsADatalogIntoATable()
     {
+        string[] columns = { "Time[s]", "RPM", "Temp", "Boost" };
         MelleNo reader = new MelleNo();
         DataTable empty = Datalog(reader, 1);                               // a 1.0 file with no rows, then a 2.0 file
-        Assert.Equal(new[] { "Time[s]", "RPM", "Temp", "Boost" }, empty.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
+        Assert.Equal(columns, empty.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
         Assert.Empty(empty.Rows);
         DataTable t = Datalog(reader, 2, Row(1000, true, 0x0B, 0xB8, 90, 0x2C, 0x01), Row(1500, true, 0x2E, 0xE0, 30, 0xFF, 0xFF));
-        Assert.Equal(new[] { "Time[s]", "RPM", "Temp", "Boost" }, t.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
+        Assert.Equal(columns, t.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
         Assert.Equal(new object[] { 0m, 3000f, 50f, 3f }, t.Rows[0].ItemArray);
         Assert.Equal(new object[] { 0.5m, 10000f, -10f, 5f }, t.Rows[1].ItemArray);
     }
